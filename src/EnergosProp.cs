@@ -11,7 +11,6 @@ using System;
 using System.Linq;
 using BepInEx.Logging;
 using GameNetcodeStuff;
-using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
 
@@ -20,13 +19,13 @@ namespace Energos;
 internal sealed class EnergosProp : PhysicsProp
 {
     /// <summary>
-    /// Shared packed state that every client reads and only the server side writes; it starts at 0
-    /// on spawn.
+    /// Shared packed state that every client reads and only the owner (the holder) writes; it starts
+    /// at 0 on spawn.
     /// </summary>
     private readonly NetworkVariable<long> _can = new(
         0L,
         NetworkVariableReadPermission.Everyone,
-        NetworkVariableWritePermission.Server);
+        NetworkVariableWritePermission.Owner);
     private CanAppearance _appearance;
     private AudioSource _audio;
     /// <summary>
