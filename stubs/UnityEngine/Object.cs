@@ -10,7 +10,7 @@ namespace UnityEngine;
 
 public class Object
 {
-    public string name { get; set; } = "";
+    public virtual string name { get; set; } = "";
 
     public static void Destroy(Object target)
     {
@@ -98,6 +98,7 @@ public class Component : Object
 {
     internal GameObject owner;
     public GameObject gameObject => owner;
+    public override string name { get => owner.name; set => owner.name = value; }
     public Transform transform => owner.transform;
     public T GetComponent<T>() => owner.GetComponent<T>();
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => owner.GetComponentsInChildren<T>(includeInactive);
