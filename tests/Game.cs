@@ -56,6 +56,15 @@ internal static class Game
         can.ItemActivate(true);
     }
 
+    /// <summary>A can that the player has been sipping for one second.</summary>
+    internal static EnergosProp Sipping(PlayerControllerB player)
+    {
+        EnergosProp can = Held(player);
+        StartSip(can);
+        Host.Run(1f);
+        return can;
+    }
+
     internal static long State(EnergosProp can) =>
         ((NetworkVariable<long>)typeof(EnergosProp).GetField("_can", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(can)).Value;
 

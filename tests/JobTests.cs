@@ -47,9 +47,7 @@ public sealed class JobTests
     public void Drink_runs_a_five_second_sip_then_starts_the_effect()
     {
         PlayerControllerB player = Game.Player();
-        EnergosProp can = Game.Held(player);
-        Game.StartSip(can);
-        Host.Run(1f);
+        EnergosProp can = Game.Sipping(player);
         Assert.Equal(CanStage.Drinking, Game.Stage(can));
         Assert.True(player.playerBodyAnimator.GetBool("useTZPItem") && player.activatingItem);
         Assert.Single(can.GetComponent<AudioSource>().played, CanAppearance.Assets.SipSound);
@@ -64,9 +62,7 @@ public sealed class JobTests
     public void Broken_sip_leaves_the_can_open_and_drinkable_at_once()
     {
         PlayerControllerB player = Game.Player();
-        EnergosProp can = Game.Held(player);
-        Game.StartSip(can);
-        Host.Run(1f);
+        EnergosProp can = Game.Sipping(player);
         can.PocketItem();
         Assert.Equal(1L, Game.State(can));
         Host.Run(5f);

@@ -54,9 +54,7 @@ public sealed class RuleTests
     public void A_sip_breaks_when_the_holder_dies()
     {
         PlayerControllerB player = Game.Player();
-        EnergosProp can = Game.Held(player);
-        Game.StartSip(can);
-        Host.Run(1f);
+        EnergosProp can = Game.Sipping(player);
         player.isPlayerDead = true;
         Host.Step(0.05f);
         Assert.Equal(1L, Game.State(can));
