@@ -294,7 +294,7 @@ internal static class EnergosShipSave
     /// int.MaxValue, outside any item list index, is written in place of a can id that cannot be
     /// verified.
     /// </summary>
-    private const int SkipItem = 2147483647;
+    private const int SkipItem = int.MaxValue;
     private static ManualLogSource _log;
 
     internal static void Install(ManualLogSource log)
