@@ -23,12 +23,11 @@ internal static class EnergyHud
         // The arc is rebuilt when the stamina image changes, so it never stays attached to a
         // replaced image.
         if (_arc == null || _stamina != stamina) Create(stamina);
-        EnergyArc arc = _arc;
-        if (!arc.gameObject.activeSelf) arc.gameObject.SetActive(true);
+        if (!_arc.gameObject.activeSelf) _arc.gameObject.SetActive(true);
         bool boost = phase == EnergyPhase.Boost;
         Color32 fill = boost ? new Color32(131, 221, 65, 255) : new Color32(233, 136, 47, 255);
         double total = boost ? EnergyEffect.BoostSeconds : EnergyEffect.FatigueSeconds;
-        arc.SetTime((float)(remaining / total), fill);
+        _arc.SetTime((float)(remaining / total), fill);
     }
 
     private static void Create(Image stamina)
