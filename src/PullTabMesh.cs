@@ -1,4 +1,3 @@
-using Unity.Netcode;
 using UnityEngine;
 
 namespace Energos
@@ -34,15 +33,14 @@ namespace Energos
 
         internal static Mesh Create()
         {
-            const float rivetHeight = .0025f, binderHeight = .0004f;
+            const float topHeight = .0025f, bottomHeight = .0004f;
             // Point on an elliptical ring centred at z = -0.0164, with inner radii 0.0064/0.0079
             // and outer 0.0109/0.0141.
             Vector3 Ring(int segment, bool inside, float height)
             {
-                float a = segment * 2f * Mathf.PI / CircleSegments;
-                Vector3 local = new Vector3(Mathf.Cos(a) * (inside ? .0064f : .0109f), height,
-                    -.0164f + Mathf.Sin(a) * (inside ? .0079f : .0141f));
-                return local;
+                float angle = segment * 2f * Mathf.PI / CircleSegments;
+                return new Vector3(Mathf.Cos(angle) * (inside ? .0064f : .0109f), height,
+                    -.0164f + Mathf.Sin(angle) * (inside ? .0079f : .0141f));
             }
 
             System.Collections.Generic.List<Vector3> vertices = new System.Collections.Generic.List<Vector3>();
@@ -62,31 +60,31 @@ namespace Energos
                 // On the last segment next is 14, whose angle 2π equals angle 0, so the ring
                 // closes without a modulo.
                 int next = segment + 1;
-                Face(Ring(segment, false, rivetHeight), Ring(segment, true, rivetHeight),
-                    Ring(next, true, rivetHeight), Ring(next, false, rivetHeight));
+                Face(Ring(segment, false, topHeight), Ring(segment, true, topHeight),
+                    Ring(next, true, topHeight), Ring(next, false, topHeight));
                 // The bottom face uses reversed vertex order so it faces the opposite way from the
                 // top. The next two faces are the outer and inner walls.
-                Face(Ring(next, false, binderHeight), Ring(next, true, binderHeight),
-                    Ring(segment, true, binderHeight), Ring(segment, false, binderHeight));
-                Face(Ring(segment, false, binderHeight), Ring(segment, false, rivetHeight),
-                    Ring(next, false, rivetHeight), Ring(next, false, binderHeight));
-                Face(Ring(next, true, binderHeight), Ring(next, true, rivetHeight),
-                    Ring(segment, true, rivetHeight), Ring(segment, true, binderHeight));
+                Face(Ring(next, false, bottomHeight), Ring(next, true, bottomHeight),
+                    Ring(segment, true, bottomHeight), Ring(segment, false, bottomHeight));
+                Face(Ring(segment, false, bottomHeight), Ring(segment, false, topHeight),
+                    Ring(next, false, topHeight), Ring(next, false, bottomHeight));
+                Face(Ring(next, true, bottomHeight), Ring(next, true, topHeight),
+                    Ring(segment, true, topHeight), Ring(segment, true, bottomHeight));
             }
 
-            Vector3 rootOutside = new Vector3(-.0064f, rivetHeight, -.006f);
-            Vector3 front = new Vector3(-.0048f, rivetHeight, .009f);
-            Vector3 back = new Vector3(.0048f, rivetHeight, .009f);
-            Vector3 rootInside = new Vector3(.0064f, rivetHeight, -.006f);
-            Face(rootOutside, front, back, rootInside);
+            Vector3 rootLeft = new Vector3(-.0064f, topHeight, -.006f);
+            Vector3 tipLeft = new Vector3(-.0048f, topHeight, .009f);
+            Vector3 tipRight = new Vector3(.0048f, topHeight, .009f);
+            Vector3 rootRight = new Vector3(.0064f, topHeight, -.006f);
+            Face(rootLeft, tipLeft, tipRight, rootRight);
 
             // The drop is 0.0021, putting the tongue underside at 0.0004, the same height as the
             // ring bottom.
-            Vector3 lift = Vector3.down * (binderHeight + .0017f);
-            Face(rootOutside + lift, rootInside + lift, back + lift, front + lift);
-            Face(rootOutside, rootOutside + lift, front + lift, front);
-            Face(front, front + lift, back + lift, back);
-            Face(back, back + lift, rootInside + lift, rootInside);
+            Vector3 drop = Vector3.down * (bottomHeight + .0017f);
+            Face(rootLeft + drop, rootRight + drop, tipRight + drop, tipLeft + drop);
+            Face(rootLeft, rootLeft + drop, tipLeft + drop, tipLeft);
+            Face(tipLeft, tipLeft + drop, tipRight + drop, tipRight);
+            Face(tipRight, tipRight + drop, rootRight + drop, rootRight);
 
             Mesh mesh = new Mesh { name = "Energos pull tab" };
             mesh.SetVertices(vertices);
